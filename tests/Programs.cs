@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
-using System.Threading;
 
 /// <summary>Runs a built program under mono, as its users run it.</summary>
 static class Programs
@@ -54,6 +53,52 @@ static class Programs
         if (!exited) process.Kill(true);
         process.WaitForExit();
         lock (output) lock (error) return new Result(exited ? process.ExitCode : -1, output.ToString(), error.ToString());
+    }
+
+    /// <summary>A 16 kHz 16-bit mono WAV of the text spoken by espeak-ng, with a little silence around it.</summary>
+    public static string Say(string text)
+    {
+        string spoken = TempFile(text.GetHashCode().ToString("x") + "-22k.wav"), path = spoken.Replace("-22k", "");
+        Tool("espeak-ng", "-w", spoken, text);
+        Tool("sox", spoken, "-r", "16000", "-b", "16", "-c", "1", path, "pad", "0.3", "0.5");
+        return path;
+    }
+
+    static void Tool(string name, params string[] args)
+    {
+        using var process = Process.Start(name, args);
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new InvalidOperationException(name + " failed");
+    }
+
+    /// <summary>Writes a WAV file: a RIFF header and the given chunks.</summary>
+    public static string Wave(string name, params (string Id, byte[] Data)[] chunks)
+    {
+        var body = new MemoryStream();
+        var writer = new BinaryWriter(body);
+        writer.Write(Encoding.ASCII.GetBytes("WAVE"));
+        foreach (var (id, data) in chunks)
+        {
+            writer.Write(Encoding.ASCII.GetBytes(id));
+            writer.Write(data.Length);
+            writer.Write(data);
+        }
+        string path = TempFile(name);
+        using var file = new BinaryWriter(File.Create(path));
+        file.Write(Encoding.ASCII.GetBytes("RIFF"));
+        file.Write((int)body.Length);
+        file.Write(body.ToArray());
+        return path;
+    }
+
+    /// <summary>A fmt chunk's data: PCM with the given rate, channels and bits.</summary>
+    public static byte[] Format(int rate = 16000, short channels = 1, short bits = 16)
+    {
+        var data = new MemoryStream();
+        var writer = new BinaryWriter(data);
+        writer.Write((short)1); writer.Write(channels); writer.Write(rate);
+        writer.Write(rate * channels * bits / 8); writer.Write((short)(channels * bits / 8)); writer.Write(bits);
+        return data.ToArray();
     }
 
     public static string TempFile(string name)
