@@ -251,7 +251,9 @@ namespace System.Speech.Recognition
 
         public void Dispose()
         {
+            // Background recognition still running stops without reporting to handlers that may be gone.
             cancelled = true;
+            RecognizeCompleted = null;
             if (worker != null && worker != Thread.CurrentThread) worker.Join();
             decoder?.Dispose();
             decoder = null;
