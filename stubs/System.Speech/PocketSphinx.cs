@@ -57,8 +57,9 @@ namespace System.Speech.Recognition
 
         public void Dispose()
         {
+            // The decoder holds a reference of its own to the settings, so both are released.
             if (decoder != IntPtr.Zero) ps_free(decoder);
-            else if (config != IntPtr.Zero) cmd_ln_free_r(config);
+            if (config != IntPtr.Zero) cmd_ln_free_r(config);
             decoder = config = IntPtr.Zero;
         }
 
