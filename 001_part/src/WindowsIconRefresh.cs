@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Runtime.InteropServices;
 
 class WindowsIconRefresh {
@@ -9,7 +10,7 @@ class WindowsIconRefresh {
 
     foreach (string path in paths) {
 
-      if (!System.IO.Path.IsPathRooted(path) || !System.IO.File.Exists(path)) {
+      if (!Path.IsPathRooted(path) || !File.Exists(path)) {
         // Paths before this one have already been notified.
         return 1;
       }

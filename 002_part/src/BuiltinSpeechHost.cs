@@ -86,7 +86,7 @@ internal static class BuiltinSpeechHost {
 							synth.Rate = Math.Max(-10, Math.Min(10, (int)((Math.Max(0.7, Math.Min(1.2, speed)) - 1) * 10)));
 							// An unmatched voice hint leaves the current voice in place rather
 							// than failing the request.
-							try { synth.SelectVoiceByHints(Text(data, "voice", "") == "male" ? VoiceGender.Male : VoiceGender.Female); } catch (System.ArgumentException) { }
+							try { synth.SelectVoiceByHints(Text(data, "voice", "") == "male" ? VoiceGender.Male : VoiceGender.Female); } catch (ArgumentException) { }
 							if (mode == "file") synth.SetOutputToWaveFile(Text(data, "path", "")); else synth.SetOutputToDefaultAudioDevice();
 							Stopwatch speechClock = Stopwatch.StartNew();
 							EventHandler<SpeakStartedEventArgs> started = (sender, args) => Emit(new { id = id, type = "synthesis-started", elapsedMs = speechClock.Elapsed.TotalMilliseconds });

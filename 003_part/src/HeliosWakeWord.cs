@@ -34,7 +34,7 @@ internal static class HeliosWakeWord
     }
 
     static bool AcceptWake(string text, float confidence, float[] words) =>
-        (string.Equals(text, "Hey Nova", System.StringComparison.OrdinalIgnoreCase) || string.Equals(text, "Hey Noah", System.StringComparison.OrdinalIgnoreCase))
+        (string.Equals(text, "Hey Nova", StringComparison.OrdinalIgnoreCase) || string.Equals(text, "Hey Noah", StringComparison.OrdinalIgnoreCase))
             && confidence >= 0.70F
             && words.Length == 2
             && words.All(score => score >= 0.70F);
@@ -213,7 +213,7 @@ internal static class HeliosWakeWord
                                     writer.Write(BitConverter.ToInt16(raw, source));
                                 }
                             }
-                            bool wakecandidate = string.Equals(result.Text, "Hey Nova", System.StringComparison.OrdinalIgnoreCase) || string.Equals(result.Text, "Hey Noah", System.StringComparison.OrdinalIgnoreCase);
+                            bool wakecandidate = string.Equals(result.Text, "Hey Nova", StringComparison.OrdinalIgnoreCase) || string.Equals(result.Text, "Hey Noah", StringComparison.OrdinalIgnoreCase);
                             // Invariant culture keeps a '.' decimal point, so the JSON stays valid
                             // in any locale.
                             Emit("{\"type\":\"candidate\",\"rate\":16000,\"final\":true,\"phrase\":" + (wakecandidate ? "true" : "false") + ",\"confidence\":" + result.Confidence.ToString(CultureInfo.InvariantCulture) + ",\"pcm\":\"" + Convert.ToBase64String(pcm.ToArray()) + "\"}");
@@ -230,7 +230,7 @@ internal static class HeliosWakeWord
                     }
                     if (AcceptWake(result.Text, result.Confidence, result.Words.Select(word => word.Confidence).ToArray()))
                     {
-                        wakePhrase = string.Equals(result.Text, "Hey Noah", System.StringComparison.OrdinalIgnoreCase) ? "hey noah" : "hey nova";
+                        wakePhrase = string.Equals(result.Text, "Hey Noah", StringComparison.OrdinalIgnoreCase) ? "hey noah" : "hey nova";
                         // Subtracting the utterance duration dates the wake to when speech began,
                         // in Unix milliseconds.
                         wakeAt = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()
