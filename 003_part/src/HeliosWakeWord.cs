@@ -213,10 +213,10 @@ internal static class HeliosWakeWord
                                     writer.Write(BitConverter.ToInt16(raw, source));
                                 }
                             }
-                            bool wakecandidate = string.Equals(result.Text, "Hey Nova", StringComparison.OrdinalIgnoreCase) || string.Equals(result.Text, "Hey Noah", StringComparison.OrdinalIgnoreCase);
+                            bool wakeCandidate = string.Equals(result.Text, "Hey Nova", StringComparison.OrdinalIgnoreCase) || string.Equals(result.Text, "Hey Noah", StringComparison.OrdinalIgnoreCase);
                             // Invariant culture keeps a '.' decimal point, so the JSON stays valid
                             // in any locale.
-                            Emit("{\"type\":\"candidate\",\"rate\":16000,\"final\":true,\"phrase\":" + (wakecandidate ? "true" : "false") + ",\"confidence\":" + result.Confidence.ToString(CultureInfo.InvariantCulture) + ",\"pcm\":\"" + Convert.ToBase64String(pcm.ToArray()) + "\"}");
+                            Emit("{\"type\":\"candidate\",\"rate\":16000,\"final\":true,\"phrase\":" + (wakeCandidate ? "true" : "false") + ",\"confidence\":" + result.Confidence.ToString(CultureInfo.InvariantCulture) + ",\"pcm\":\"" + Convert.ToBase64String(pcm.ToArray()) + "\"}");
                         }
                         if (enroll)
                         {
