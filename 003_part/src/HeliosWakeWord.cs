@@ -136,10 +136,10 @@ internal static class HeliosWakeWord
                 }
                 return 0;
             }
-            ReadOnlyCollection<RecognizerInfo> engines = SpeechRecognitionEngine.InstalledRecognizers();
-            RecognizerInfo recognizer =
-                engines.FirstOrDefault(r => r.Culture.TwoLetterISOLanguageName == "en") ?? engines.FirstOrDefault();
-            if (recognizer is null)
+            ReadOnlyCollection<RecognizerInfo> recognizers = SpeechRecognitionEngine.InstalledRecognizers();
+            RecognizerInfo info =
+                recognizers.FirstOrDefault(r => r.Culture.TwoLetterISOLanguageName == "en") ?? recognizers.FirstOrDefault();
+            if (info is null)
             {
                 Emit("{\"type\":\"unavailable\",\"reason\":\"speech-pack\"}");
                 return 2;
@@ -160,7 +160,7 @@ internal static class HeliosWakeWord
                 : null;
             try
             {
-            using (SpeechRecognitionEngine engine = new SpeechRecognitionEngine(recognizer))
+            using (SpeechRecognitionEngine engine = new SpeechRecognitionEngine(info))
             using (ManualResetEvent finished = new ManualResetEvent(false))
             {
                 // Only "Hey Nova" and "Hey Noah" pass AcceptWake. The other phrases can be
@@ -178,7 +178,7 @@ internal static class HeliosWakeWord
                 SrgsRule wake = new SrgsRule("wake", wakeWords);
                 wake.Scope = SrgsRuleScope.Public;
                 SrgsDocument document = new SrgsDocument(wake);
-                document.Culture = recognizer.Culture;
+                document.Culture = info.Culture;
                 document.PhoneticAlphabet = SrgsPhoneticAlphabet.Ipa;
                 engine.LoadGrammar(new Grammar(document));
                 engine.EndSilenceTimeout = TimeSpan.FromMilliseconds(150);
