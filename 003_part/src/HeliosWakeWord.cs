@@ -452,9 +452,9 @@ internal sealed class WakeAudio : Stream
                 if (!queue.TryTake(out current, Timeout.Infinite)) return copied;
                 offset = 0;
             }
-            int count16 = Math.Min(count - copied, current.Length - offset);
-            Buffer.BlockCopy(current, offset, buffer, at + copied, count16);
-            offset += count16; copied += count16; readPosition += count16;
+            int chunk = Math.Min(count - copied, current.Length - offset);
+            Buffer.BlockCopy(current, offset, buffer, at + copied, chunk);
+            offset += chunk; copied += chunk; readPosition += chunk;
         }
         return copied;
     }
@@ -505,16 +505,16 @@ internal sealed class WakeAudio : Stream
     public override long Length { get { return long.MaxValue; } }
     public override long Position { get { return readPosition; } set { throw new NotSupportedException(); } }
     public override void Flush() { }
-    public override long Seek(long o, SeekOrigin s)
+    public override long Seek(long distance, SeekOrigin origin)
     {
         // Only a seek to the current position succeeds. Anything else would need earlier audio,
         // which is not kept.
-        long p = s == SeekOrigin.Current ? readPosition + o : s == SeekOrigin.Begin ? o : -1;
-        if (p == readPosition) return readPosition;
+        long target = origin == SeekOrigin.Current ? readPosition + distance : origin == SeekOrigin.Begin ? distance : -1;
+        if (target == readPosition) return readPosition;
         throw new NotSupportedException("Live audio cannot be rewound.");
     }
     public override void SetLength(long value) { throw new NotSupportedException(); }
-    public override void Write(byte[] b, int o, int n) { throw new NotSupportedException(); }
+    public override void Write(byte[] buffer, int at, int count) { throw new NotSupportedException(); }
 }
 
 /// <summary>
