@@ -586,9 +586,9 @@ internal sealed class WakeSegmenter
                 {
                     // Keeps at most 9 trailing silent frames. Example: 40 frames with silent at 33
                     // gives total = 40 - 24 = 16 frames, or 10240 bytes.
-                    int total = phrase.Count - Math.Max(0, silent - 9), bytesLength = total * 640;
-                    byte[] pcm = new byte[bytesLength];
-                    for (int frame = 0; frame < total; frame++) Buffer.BlockCopy(phrase[frame], 0, pcm, frame * 640, 640);
+                    int total = phrase.Count - Math.Max(0, silent - 9);
+                    byte[] pcm = new byte[total * 640];
+                    for (int index = 0; index < total; index++) Buffer.BlockCopy(phrase[index], 0, pcm, index * 640, 640);
                     candidate(pcm); offered = true;
                 }
                 if (silent >= 33 || phrase.Count >= 225) { phrase.Clear(); pre.Clear(); active = false; voiced = silent = hot = 0; }
