@@ -79,10 +79,10 @@ namespace System.Speech.Recognition
             return buffer.Length;
         }
 
-        /// <summary>The first count bytes of buffer as 16 kHz mono: channels averaged, samples interpolated.</summary>
-        public short[] ToDecoder(byte[] buffer, int count)
+        /// <summary>The buffer as 16 kHz mono: channels averaged, samples interpolated.</summary>
+        public short[] ToDecoder(byte[] buffer)
         {
-            int frames = count / Format.BlockAlign;
+            int frames = buffer.Length / Format.BlockAlign;
             double step = Format.SamplesPerSecond / 16000.0;
             List<short> samples = new List<short>();
             for (; position < frames - 1; position += step)

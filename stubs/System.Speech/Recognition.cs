@@ -213,7 +213,7 @@ namespace System.Speech.Recognition
                 }
                 byte[] bytes = new byte[count];
                 Buffer.BlockCopy(chunk, 0, bytes, 0, count);
-                bool speech = decoder.Process(input.ToDecoder(bytes, count));
+                bool speech = decoder.Process(input.ToDecoder(bytes));
                 if (audio != null)
                 {
                     audio.Write(bytes, 0, count);
